@@ -32,5 +32,10 @@ namespace TelsaVik.MelviRio.EzdService
         public string Token { get; set; }
 
         public string ExecuteOnComplete { get; set; }
+
+        /// <summary>
+        /// Answers 204 when the network is up; checked before anything else.
+        /// </summary>
+        public string ConnectionCheckUri { get; set; } = "https://google.com/generate_204";
     }
 }

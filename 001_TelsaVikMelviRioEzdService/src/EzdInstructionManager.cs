@@ -12,7 +12,6 @@ namespace TelsaVik.MelviRio.EzdService
     using Newtonsoft.Json;
     using Nito.AsyncEx;
     using TelsaVik.MelviRio.Shared.Models;
-    using TelsaVik.MelviRio.Shared.Models.Applications.Chocolatey;
 
     /// <summary>
     /// Loads the instruction set once per instance and keeps it encrypted at rest in the cache

@@ -11,7 +11,6 @@ namespace TelsaVik.MelviRio.EzdService
     using TelsaVik.MelviRio.EzdService.ToolshedApi;
     using TelsaVik.MelviRio.Shared.Enums;
     using TelsaVik.MelviRio.Shared.Models;
-    using TelsaVik.MelviRio.Shared.Models.Applications.Chocolatey;
 
     /// <summary>
     ///     This handles checking and reporting progress for the deployment process
@@ -123,7 +122,7 @@ namespace TelsaVik.MelviRio.EzdService
         /// The file is written before sending, so a failed send still leaves progress on disk; send
         /// failures do not propagate.
         /// </summary>
-        public void Save(AgentEzdStatus status, bool sendHome)
+        public void Save(AgentEzdStatus status, bool sendHome = false)
         {
             try
             {
@@ -197,7 +196,7 @@ namespace TelsaVik.MelviRio.EzdService
 
                         // Only PowerShell steps pull extra error detail from the executor; other
                         // step types record Error with just an end time.
-                        if (item.ItemType == ProfileItemType.Powershell.ToString())
+                        if (item.ItemType == ProfileItemType.PowershellScript.ToString())
                         {
                             itemStatus.Errors.AddRange(executor.GetErrors(item));
                         }

@@ -74,7 +74,7 @@ namespace TelsaVik.MelviRio.EzdService
                     {
                         logger.LogInformation("Checking connectivity - attempt {ConnectionAttempts}", attempts++);
 
-                        var result = client.GetAsync("https://google.com/generate_204").ConfigureAwait(false).GetAwaiter().GetResult();
+                        var result = client.GetAsync(options.Value.ConnectionCheckUri).ConfigureAwait(false).GetAwaiter().GetResult();
 
                         if (result.StatusCode == System.Net.HttpStatusCode.NoContent)
                         {
@@ -366,6 +366,7 @@ namespace TelsaVik.MelviRio.EzdService
                         {
                             var status = statusManager.Status;
                             status.NumberOfErrors++;
+                            statusManager.Save(status);
                             logger.LogError(exception, "Error on step: {CurrentName} {CurrentId}", item.Name, item.Id);
                             statusManager.UpdateItemStatus(item, ExecutionStatus.Failed);
 
@@ -688,7 +689,7 @@ namespace TelsaVik.MelviRio.EzdService
                             "\nand Download-URL " + customInstaller.DownloadUrl + ".");
 
                         var status = statusManager.Status;
-                        statusManager.Status.NumberOfErrors++;
+                        status.NumberOfErrors++;
                         statusManager.Save(status);
 
                         statusManager.UpdateItemStatus(currentStep, ExecutionStatus.Skipped);

@@ -48,7 +48,7 @@ namespace TelsaVik.MelviRio.EzdService.ToolshedApi
 
             // Logs live under the root of the system drive, for example C:\EzDeploy\Logging when
             // Windows is installed on C:.
-            logsHomeDirectory = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "EzDeploy");
+            logsHomeDirectory = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "/", "EzDeploy");
             logsDirectory = Path.Combine(logsHomeDirectory, "Logging");
         }
 
