@@ -12,7 +12,7 @@ deployment_id="3f2b8c1e-6d4a-4f7b-9a2e-1c5d7e9f0b13"
 bearer_token="sample-bearer-token"
 
 [ -x "$root/.tools/pwsh" ] || dotnet tool install PowerShell --version 7.6.10 --tool-path "$root/.tools"
-dotnet build "$root/TelsaVik.MelviRio.sln" -nologo -v q
+dotnet build "$root/TelsaVik.MelviRio.slnx" -nologo -v q
 mkdir -p /usr/share/chocolatey
 ln -sf "$root/stubs/bin/Choco.exe" /usr/share/chocolatey/Choco.exe
 

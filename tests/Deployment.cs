@@ -150,7 +150,7 @@ namespace TelsaVik.MelviRio.Tests
         private static string FindRoot()
         {
             var folder = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(folder.FullName, "TelsaVik.MelviRio.sln")))
+            while (!File.Exists(Path.Combine(folder.FullName, "TelsaVik.MelviRio.slnx")))
             {
                 folder = folder.Parent;
             }
