@@ -34,6 +34,11 @@ namespace TelsaVik.MelviRio.Tests
 
             Assert.Equal(string.Empty, manager.GetBuildNotificationRegKeyValue("legalnoticecaption"));
             Assert.Empty(Directory.GetFiles(deployment.In("registry", "Registry32", "LocalMachine", LostModeKey)));
+
+            // Lost mode left on without its message is cleared too.
+            File.WriteAllText(deployment.In("registry", "Registry32", "LocalMachine", LostModeKey, "EnableLostMode"), "1");
+            manager.DeleteLostModeRegistryValues();
+            Assert.Empty(Directory.GetFiles(deployment.In("registry", "Registry32", "LocalMachine", LostModeKey)));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -21,7 +22,7 @@ namespace TelsaVik.MelviRio.Tests
             File.WriteAllText(deployment.In("feed", "7zip"), string.Empty);
             string Installer(string fileName, string installerType, string arguments, object authorization = null) => JsonConvert.SerializeObject(new CustomInstallerApiModel
             {
-                Name = fileName, FileName = fileName, DownloadUrl = deployment.BaseUri + "files/" + Path.GetFileName(fileName), InstallerType = installerType,
+                Name = fileName, FileName = fileName, DownloadUrl = deployment.BaseUri + "files/" + Path.GetFileName(fileName).Replace(" ", string.Empty), InstallerType = installerType,
                 InstallerArguments = arguments, Timeout = 5, DownloadAuthorizationType = authorization == null ? null : "Basic",
                 DownloadAuthorization = JsonConvert.SerializeObject(authorization),
             });
@@ -29,7 +30,8 @@ namespace TelsaVik.MelviRio.Tests
             {
                 Deployment.Step("Write file", "PowershellScript", Deployment.Base64("Set-Content -Path (Join-Path $env:EZD_WORK 'hello.txt') -Value 'hello'")),
                 Deployment.Step("Fail", "PowershellScript", Deployment.Base64("Write-Error 'failed on purpose'\nexit 1")),
-                Deployment.Step("Exe", "CustomInstaller", Installer("SampleSetup.exe", "EXE", "/S")),
+                // Saved under a name with a space, which cmd must not split.
+                Deployment.Step("Exe", "CustomInstaller", Installer("Sample Setup.exe", "EXE", "/S")),
                 Deployment.Step("Msi", "CustomInstaller", Installer("SampleAgent.msi", "MSI", "/i {MsiFilePath} /qn /l*v {LogFilePath}",
                     new CustomInstallerBasicAuthentication { Username = "installer", Password = "installer-secret" })),
                 Deployment.Step("Escape", "CustomInstaller", Installer("../SampleSetup.exe", "EXE", "/S")),
@@ -52,9 +54,30 @@ namespace TelsaVik.MelviRio.Tests
             Assert.Equal("hello", File.ReadAllText(deployment.In("hello.txt")).Trim());
             Assert.False(File.Exists(deployment.In("SampleSetup.exe")));
             var windows = File.ReadAllText(deployment.In("windows.log"));
-            Assert.Contains($"cmd.exe /c {deployment.In("cache", "SampleSetup.exe")} /S", windows);
+            Assert.Contains($"cmd.exe /c {deployment.In("cache", "Sample Setup.exe")} /S", windows);
             Assert.Contains($"msiexec.exe /i {deployment.In("cache", "SampleAgent.msi")} /qn", windows);
             Assert.Contains("shutdown.exe -f -r -t 0", windows);
+        }
+
+        [Fact]
+        public async Task CustomInstaller_UnderWhatIf_IsNeitherDownloadedNorRun()
+        {
+            await using var deployment = await Deployment.StartAsync();
+            var installer = Deployment.Step("Exe", "CustomInstaller", JsonConvert.SerializeObject(new CustomInstallerApiModel
+            {
+                Name = "Exe", FileName = "SampleSetup.exe", DownloadUrl = deployment.BaseUri + "files/SampleSetup.exe", InstallerType = "EXE", InstallerArguments = "/S", Timeout = 5,
+            }));
+            // Six unknown steps then abort the run, before the final power-off's pause under WhatIf.
+            deployment.Instruct(Enumerable.Range(1, 6).Select(i => Deployment.Step($"Unknown {i}", "Unknown", string.Empty)).Prepend(installer).ToArray());
+            var host = deployment.Host(new Dictionary<string, string> { ["MelviRio:EzDeploy:Agent:WhatIf"] = "true" });
+
+            var worker = host.Services.GetServices<IHostedService>().OfType<Worker>().Single();
+            await worker.StartAsync(CancellationToken.None);
+            await worker.ExecuteTask;
+
+            Assert.Equal(ExecutionStatus.InProgress, host.Services.GetRequiredService<EzdStatusManager>().Status.Steps.Single(s => s.Id == installer.Id.ToString()).ExecutionStatus);
+            Assert.False(File.Exists(deployment.In("cache", "SampleSetup.exe")));
+            Assert.DoesNotContain("cmd.exe", File.ReadAllText(deployment.In("windows.log")));
         }
 
         [Fact]

@@ -145,15 +145,15 @@ namespace TelsaVik.MelviRio.EzdService
 
                 if (subKey32 != null)
                 {
-                    // DeleteValue throws if a value is absent, so a missing LostModeMessage skips
-                    // EnableLostMode and lands in the catch below.
-                    subKey32.DeleteValue("LostModeMessage");
-                    subKey32.DeleteValue("EnableLostMode");
+                    // A value that is already absent is passed over, so each value is removed
+                    // whether or not the other is there.
+                    subKey32.DeleteValue("LostModeMessage", false);
+                    subKey32.DeleteValue("EnableLostMode", false);
                 }
                 else if (subKey64 != null)
                 {
-                    subKey64.DeleteValue("LostModeMessage");
-                    subKey64.DeleteValue("EnableLostMode");
+                    subKey64.DeleteValue("LostModeMessage", false);
+                    subKey64.DeleteValue("EnableLostMode", false);
                 }
                 else
                 {

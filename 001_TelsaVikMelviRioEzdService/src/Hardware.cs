@@ -21,8 +21,10 @@ namespace TelsaVik.MelviRio.EzdService
         public string? GetSerial()
         {
             using var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_Bios");
-            foreach (ManagementObject service in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject service in results)
             {
+                using var instance = service;
                 try
                 {
                     // Returns on the first instance read successfully; a failure on one instance
@@ -43,8 +45,10 @@ namespace TelsaVik.MelviRio.EzdService
         public string? GetChassis()
         {
             using var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_ComputerSystem");
-            foreach (ManagementObject service in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject service in results)
             {
+                using var instance = service;
                 try
                 {
                     var chassisType = service.GetPropertyValue("PCSystemType").ToString();
@@ -74,8 +78,10 @@ namespace TelsaVik.MelviRio.EzdService
         public string? GetComputerName()
         {
             using var searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_ComputerSystem");
-            foreach (ManagementObject service in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject service in results)
             {
+                using var instance = service;
                 try
                 {
                     return service.GetPropertyValue("Name").ToString();

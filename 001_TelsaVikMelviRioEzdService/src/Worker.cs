@@ -346,7 +346,7 @@ namespace TelsaVik.MelviRio.EzdService
                                     break;
 
                                 case "RmmScript":
-                                    if (instructionSet.RmmInfo.IntegrationName == "Automate")
+                                    if (instructionSet.RmmInfo?.IntegrationName == "Automate")
                                     {
                                         await automate.ExecuteRmmItem(item);
                                     }
@@ -635,6 +635,12 @@ namespace TelsaVik.MelviRio.EzdService
                 }
             }
 
+            if (options.Value.WhatIf)
+            {
+                logger.LogInformation("WhatIf: download {DownloadUrl} and run {FileName}", customInstaller.DownloadUrl, customInstaller.FileName);
+                return;
+            }
+
             using var response = httpClient.GetAsync(customInstaller.DownloadUrl).Result;
 
             if (response.IsSuccessStatusCode)
@@ -649,7 +655,7 @@ namespace TelsaVik.MelviRio.EzdService
                 receiveStream.Close();
                 response.Dispose();
 
-                logger.LogInformation("Downloading " + msiFilePath + " complete.  Content-Type: " + response.Content.Headers.ContentType.MediaType);
+                logger.LogInformation("Downloading " + msiFilePath + " complete.  Content-Type: " + response.Content.Headers.ContentType?.MediaType);
 
                 // Execute and wait - so that the agent still get cleaned up if something goes wrong.
                 using var tokenSource = new CancellationTokenSource();
@@ -658,8 +664,10 @@ namespace TelsaVik.MelviRio.EzdService
                 const string MsiFilePathToken = "{MsiFilePath}";
                 const string LogFilePathToken = "{LogFilePath}";
 
+                // cmd /c keeps a quoted path's quotes only when the line holds no others, so the path is
+                // quoted only when it holds a space; a path without one leaves quoted installer arguments working.
                 var cli = Cli.Wrap(customInstaller.InstallerType == "EXE" ? "cmd.exe" : "msiexec.exe")
-                    .WithArguments(customInstaller.InstallerType == "EXE" ? "/c " + msiFilePath + " " + customInstaller.InstallerArguments : customInstaller.InstallerArguments.Replace(MsiFilePathToken, msiFilePath).Replace(LogFilePathToken, logPath) + " " + customInstaller.MsiProperties)
+                    .WithArguments(customInstaller.InstallerType == "EXE" ? "/c " + (msiFilePath.Contains(' ') ? "\"" + msiFilePath + "\"" : msiFilePath) + " " + customInstaller.InstallerArguments : customInstaller.InstallerArguments.Replace(MsiFilePathToken, msiFilePath).Replace(LogFilePathToken, logPath) + " " + customInstaller.MsiProperties)
                     .WithStandardOutputPipe(PipeTarget.ToDelegate(l => File.AppendAllLines(logPath, new[] { l })))
                     .WithStandardErrorPipe(PipeTarget.ToDelegate(l => File.AppendAllLines(logPath, new[] { l })))
                     .WithValidation(CommandResultValidation.None);
@@ -672,7 +680,7 @@ namespace TelsaVik.MelviRio.EzdService
 
                     if (result.ExitCode != 0)
                     {
-                        throw new Exception("Custom installer " + customInstaller.FileName + " with\nContent-Type " + response.Content.Headers.ContentType.MediaType + " and\nDownload URL " + customInstaller.DownloadUrl + " " + $"\nfailed with exit code {result.ExitCode}.");
+                        throw new Exception("Custom installer " + customInstaller.FileName + " with\nContent-Type " + response.Content.Headers.ContentType?.MediaType + " and\nDownload URL " + customInstaller.DownloadUrl + " " + $"\nfailed with exit code {result.ExitCode}.");
                     }
                     else
                     {
@@ -682,10 +690,10 @@ namespace TelsaVik.MelviRio.EzdService
                 }
                 catch (Exception exception)
                 {
-                    if (exception.Message == "A task was canceled.")
+                    if (exception is OperationCanceledException)
                     {
                         logger.LogError($"Timeout ({customInstaller.Timeout} minutes) was reached for {customInstaller.FileName}" +
-                            "\nwith Content-Type " + response.Content.Headers.ContentType.MediaType +
+                            "\nwith Content-Type " + response.Content.Headers.ContentType?.MediaType +
                             "\nand Download-URL " + customInstaller.DownloadUrl + ".");
 
                         var status = statusManager.Status;
@@ -702,7 +710,7 @@ namespace TelsaVik.MelviRio.EzdService
             }
             else
             {
-                throw new Exception("Error downloading " + customInstaller.FileName + " - status code " + response.ReasonPhrase + " \nContent type '" + response.Content.Headers.ContentType.MediaType + "'\nDownload URL " + customInstaller.DownloadUrl);
+                throw new Exception("Error downloading " + customInstaller.FileName + " - status code " + response.ReasonPhrase + " \nContent type '" + response.Content.Headers.ContentType?.MediaType + "'\nDownload URL " + customInstaller.DownloadUrl);
             }
         }
 
@@ -749,7 +757,7 @@ namespace TelsaVik.MelviRio.EzdService
                 }
                 catch (Exception exception)
                 {
-                    if (exception.Message == "A task was canceled.")
+                    if (exception is OperationCanceledException)
                     {
                         logger.LogWarning($"Timeout ({currentStep.Timeout} minutes) was reached for {currentStep.Name}.");
 
@@ -967,7 +975,7 @@ namespace TelsaVik.MelviRio.EzdService
             }
             else
             {
-                cli.ExecuteAsync();
+                cli.ExecuteAsync().GetAwaiter().GetResult();
             }
         }
 

@@ -72,11 +72,11 @@ namespace Microsoft.Win32
             File.WriteAllText(Path.Combine(path, name), Convert.ToString(value));
         }
 
-        public void DeleteValue(string name)
+        public void DeleteValue(string name, bool throwOnMissingValue)
         {
             CheckWritable();
             var valuePath = Path.Combine(path, name);
-            if (!File.Exists(valuePath))
+            if (throwOnMissingValue && !File.Exists(valuePath))
             {
                 throw new ArgumentException("No value exists with that name.", nameof(name));
             }

@@ -1,6 +1,6 @@
 // Stand-in for WMI (System.Management) off Windows, with only the members Hardware calls: the
 // Win32_ComputerSystem Name and PCSystemType and the Win32_Bios SerialNumber of this machine.
-using System.Collections.Generic;
+using System.Collections;
 using System.IO;
 using System.Linq;
 
@@ -15,17 +15,28 @@ namespace System.Management
         /// <summary>
         /// One instance of the class the "SELECT * FROM class" query names.
         /// </summary>
-        public IEnumerable<ManagementObject> Get()
-        {
-            yield return new ManagementObject(queryString.Split(' ', StringSplitOptions.RemoveEmptyEntries).Last());
-        }
+        public ManagementObjectCollection Get() =>
+            new ManagementObjectCollection(new ManagementObject(queryString.Split(' ', StringSplitOptions.RemoveEmptyEntries).Last()));
 
         public void Dispose()
         {
         }
     }
 
-    public class ManagementObject
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly ManagementObject[] instances;
+
+        internal ManagementObjectCollection(params ManagementObject[] instances) => this.instances = instances;
+
+        public IEnumerator GetEnumerator() => instances.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObject : IDisposable
     {
         // DMI chassis types of portable machines: portable, laptop, notebook, hand held, sub notebook,
         // tablet, convertible, detachable.
@@ -43,6 +54,10 @@ namespace System.Management
             ("win32_bios", "SerialNumber") => ReadDmi("product_serial") ?? ReadFile("/etc/machine-id"),
             _ => throw new ArgumentException($"Not found: {className}.{propertyName}"),
         };
+
+        public void Dispose()
+        {
+        }
 
         private static string ReadDmi(string name) => ReadFile(Path.Combine("/sys/class/dmi/id", name));
 
