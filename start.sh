@@ -44,7 +44,7 @@ export MelviRio__Api__BaseUri="http://127.0.0.1:$port/" Serilog__WriteTo__1__Arg
 for boot in $(seq 1 20); do
   echo "== start $boot of the service"
   shutdowns=$(grep -c '^shutdown.exe' "$EZD_STUB_LOG" 2>/dev/null || true)
-  dotnet "$root/001_TelsaVikMelviRioEzdService/src/bin/Debug/net10.0/TelsaVik.MelviRio.EzdService.dll" &
+  dotnet "$root/src/TelsaVik.MelviRio.EzdService/bin/Debug/net10.0/TelsaVik.MelviRio.EzdService.dll" &
   service=$!
   # The service keeps running after an aborted deployment, as a Windows service would: end it here.
   while kill -0 $service 2>/dev/null; do
