@@ -11,7 +11,7 @@ namespace TelsaVik.MelviRio.Components.Configuration
     /// <summary>
     /// Provides logic to load the default runtime configuration from JSON.
     /// </summary>
-    [RegisterOrder(-2147483648)]
+    [RegisterOrder(int.MinValue)]
     [RegisterAs(typeof(IConfigurationBuilderConfiguration))]
     class AppSettingsConfigurationBuilderConfiguration : IConfigurationBuilderConfiguration
     {
