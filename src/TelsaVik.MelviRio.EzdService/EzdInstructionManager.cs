@@ -117,7 +117,7 @@ namespace TelsaVik.MelviRio.EzdService
                 {
                     var clearText = JsonConvert.SerializeObject(instructionSet);
                     var encryptedText = protector.Protect(clearText);
-                    File.WriteAllText(Path.Combine(instructionsFilePath), encryptedText);
+                    File.WriteAllText(instructionsFilePath, encryptedText);
                 }
                 else
                 {

@@ -189,7 +189,7 @@ namespace TelsaVik.MelviRio.EzdService
                     {
                         if (options.Value.WhatIf)
                         {
-                            logger.LogInformation($"WhatIf: Set Build Notification values: Title: {{noticeTitle}}, Message: {{noticeMessage}}", status.NoticeTitle, status.NoticeMessage);
+                            logger.LogInformation("WhatIf: Set Build Notification values: Title: {noticeTitle}, Message: {noticeMessage}", status.NoticeTitle, status.NoticeMessage);
                         }
                         else
                         {
@@ -278,8 +278,6 @@ namespace TelsaVik.MelviRio.EzdService
                     // Second reboot for rename - now that it should have happened
                     if (renameStep is not null && items.FirstOrDefault(x => x.Id == renameStep.Id) is null)
                     {
-                        var currentName = hw.GetComputerName();
-
                         var status = statusManager.Status;
                         status.NewComputerName = hw.GetComputerName();
                         statusManager.Save(status, true);
@@ -508,7 +506,7 @@ namespace TelsaVik.MelviRio.EzdService
 
                         if (options.Value.WhatIf)
                         {
-                            logger.LogInformation($"WhatIf: Clear Build Notification values: Title: {{noticeTitle}}, Message: {{noticeMessage}}", status.NoticeTitle, status.NoticeMessage);
+                            logger.LogInformation("WhatIf: Clear Build Notification values: Title: {noticeTitle}, Message: {noticeMessage}", status.NoticeTitle, status.NoticeMessage);
                         }
                         else
                         {
@@ -985,12 +983,12 @@ namespace TelsaVik.MelviRio.EzdService
             {
                 var instructionSet = instructionManager.GetAsync().Result;
 
-                if ((instructionSet is null))
+                if (instructionSet is null)
                 {
                     throw new Exception("Null reference obtaining instruction set.");
                 }
 
-                if ((instructionSet.ConfigProfile.PowerSettings is null))
+                if (instructionSet.ConfigProfile.PowerSettings is null)
                 {
                     logger.LogInformation("No Power Settings configured. Continuing...");
                     return;
