@@ -644,16 +644,16 @@ namespace TelsaVik.MelviRio.EzdService
             if (response.IsSuccessStatusCode)
             {
                 using Stream receiveStream = response.Content.ReadAsStream();
-                var msiFilePath = CombineWithinFolder(options.Value.CachePath, customInstaller.FileName);
+                var installerFilePath = CombineWithinFolder(options.Value.CachePath, customInstaller.FileName);
 
-                using var fileStream = File.Open(msiFilePath, FileMode.Create);
+                using var fileStream = File.Open(installerFilePath, FileMode.Create);
                 receiveStream.CopyTo(fileStream);
 
                 fileStream.Close();
                 receiveStream.Close();
                 response.Dispose();
 
-                logger.LogInformation("Downloading " + msiFilePath + " complete.  Content-Type: " + response.Content.Headers.ContentType?.MediaType);
+                logger.LogInformation("Downloading " + installerFilePath + " complete.  Content-Type: " + response.Content.Headers.ContentType?.MediaType);
 
                 // Execute and wait - so that the agent still get cleaned up if something goes wrong.
                 using var tokenSource = new CancellationTokenSource();
@@ -665,7 +665,7 @@ namespace TelsaVik.MelviRio.EzdService
                 // cmd /c keeps a quoted path's quotes only when the line holds no others, so the path is
                 // quoted only when it holds a space; a path without one leaves quoted installer arguments working.
                 var cli = Cli.Wrap(customInstaller.InstallerType == "EXE" ? "cmd.exe" : "msiexec.exe")
-                    .WithArguments(customInstaller.InstallerType == "EXE" ? "/c " + (msiFilePath.Contains(' ') ? "\"" + msiFilePath + "\"" : msiFilePath) + " " + customInstaller.InstallerArguments : customInstaller.InstallerArguments.Replace(MsiFilePathToken, msiFilePath).Replace(LogFilePathToken, logPath) + " " + customInstaller.MsiProperties)
+                    .WithArguments(customInstaller.InstallerType == "EXE" ? "/c " + (installerFilePath.Contains(' ') ? "\"" + installerFilePath + "\"" : installerFilePath) + " " + customInstaller.InstallerArguments : customInstaller.InstallerArguments.Replace(MsiFilePathToken, installerFilePath).Replace(LogFilePathToken, logPath) + " " + customInstaller.MsiProperties)
                     .WithStandardOutputPipe(PipeTarget.ToDelegate(l => File.AppendAllLines(logPath, new[] { l })))
                     .WithStandardErrorPipe(PipeTarget.ToDelegate(l => File.AppendAllLines(logPath, new[] { l })))
                     .WithValidation(CommandResultValidation.None);
