@@ -55,7 +55,7 @@ namespace TelsaVik.MelviRio.Components
                 {
                     // Start runs during container build, so any exception here is logged rather
                     // than allowed to abort startup.
-                    logger.Error(e, $"Error logging deploy version.");
+                    logger.Error(e, "Error logging deploy version.");
                 }
             }
 

@@ -29,11 +29,11 @@ namespace TelsaVik.MelviRio.Components.Configuration
             // default.local, to appsettings, to local; each bin copy beats its base-directory
             // twin. All are optional.
             builder = builder.AddJsonFile(Path.Combine("bin", "appsettings.default.json"), true);
-            builder = builder.AddJsonFile($"appsettings.default.local.json", true);
+            builder = builder.AddJsonFile("appsettings.default.local.json", true);
             builder = builder.AddJsonFile(Path.Combine("bin", "appsettings.default.local.json"), true);
-            builder = builder.AddJsonFile($"appsettings.json", true);
+            builder = builder.AddJsonFile("appsettings.json", true);
             builder = builder.AddJsonFile(Path.Combine("bin", "appsettings.json"), true);
-            builder = builder.AddJsonFile($"appsettings.local.json", true);
+            builder = builder.AddJsonFile("appsettings.local.json", true);
             builder = builder.AddJsonFile(Path.Combine("bin", "appsettings.local.json"), true);
 
             // The lowest register order runs this first, so environment variables added later
